@@ -47,6 +47,8 @@ namespace SolriVo.ExportExcel
                         {Constants.MethodName, SoType.Text},
                         {Constants.FieldsProp, SoType.Text},
                         {Constants.PositionsProp, SoType.Text},                        
+                        {Constants.CodesProp, SoType.Text},
+                        {Constants.ValuesProp, SoType.Text},
                         {Constants.FileProp, SoType.File},
                         {Constants.DisplayFieldNames, SoType.Text},                        
                         {Constants.FilterKeys, SoType.Text},
