@@ -175,10 +175,6 @@ namespace SolriVo.ExportExcel
                     var password = Convert.ToString(so.Properties[Constants.ProtectionPassword].Value);
                     var ddlPositions = (string.IsNullOrEmpty(so.Properties[Constants.PositionsDDL].Value?.ToString())) ? Enumerable.Repeat("", exportNumber).ToArray() : Convert.ToString(so.Properties[Constants.PositionsDDL].Value).Split('#');
 
-                    // Declared outside the loop, so an amount column found in an earlier export
-                    // carries into later ones. With no amount column it stays 0, and column A
-                    // receives the number format.
-                    int yPosition = 0;
                     for (int i = 0; i < exportNumber; ++i)
                     {
                         string smoName = smoNames[i];
@@ -333,6 +329,8 @@ namespace SolriVo.ExportExcel
                         int numberOfColumns = int.MinValue;
                         int j1 = 0;
                         int j1d = 0;
+                        // The amount column of this export; -1 while it has none.
+                        int yPosition = -1;
 
                         // Sized by the header count. Index j1 below must stay below this count, so
                         // a header list shorter than the position list throws.
@@ -349,16 +347,15 @@ namespace SolriVo.ExportExcel
                             // определяем формат date
                             if (displayInputFields[0][j1].ToLower().Contains("date"))
                             {
-                                // The stored index is the field's order in the list, not its
-                                // target position. The date format lands on the right column only
-                                // when positions run 1, 2, 3 in order.
-                                dateColumnsNumber[j1d] = j1;
+                                // The stored index is the field's sheet column (0-based), as the
+                                // format range below expects.
+                                dateColumnsNumber[j1d] = intTmp - 1;
                                 j1d++;
                             }
                             // монетизация
                             if (displayInputFields[0][j1].ToLower().Contains("montant") || displayInputFields[0][j1].ToLower().Contains("amount"))
                             {
-                                yPosition = j1;
+                                yPosition = intTmp - 1;
                             }
                             // Types are matched by list order, and "s" is the fallback when no
                             // type is given.
@@ -441,14 +438,16 @@ namespace SolriVo.ExportExcel
 
                         var ws = excelPackage.Workbook.Worksheets.Add(dataSheetFileName);
 
-                        for (int j = 0; j < j1d; j++)
+                        // An empty list has no data row to format.
+                        for (int j = 0; j < j1d && rowCount > 0; j++)
                         {
                             // Rows start at 2 because row 1 holds the headers written by
                             // LoadFromDataTable.
                             ws.Cells[2, dateColumnsNumber[j] + 1, rowCount + 1, dateColumnsNumber[j] + 1].Style.Numberformat.Format = "dd/mm/yyyy";
                         }
                         // монетизация
-                        ws.Cells[2, yPosition + 1, rowCount + 1, yPosition + 1].Style.Numberformat.Format = "###0;";
+                        if (yPosition >= 0 && rowCount > 0)
+                            ws.Cells[2, yPosition + 1, rowCount + 1, yPosition + 1].Style.Numberformat.Format = "###0;";
 
                         // The data is loaded after the formats are set, so the cell styles already
                         // applied are kept.

@@ -136,6 +136,33 @@ public class ExportExcelTests
     }
 
     [Fact]
+    public void DateFormatLandsOnTheDateColumn()
+    {
+        var ws = Workbook(Run(Constants.FieldsProp, "Order_Date;Id", Constants.PositionsProp, "C;A")).Workbook.Worksheets.Single();
+        Assert.Equal("dd/mm/yyyy", ws.Cells["C2"].Style.Numberformat.Format);
+        Assert.NotEqual("dd/mm/yyyy", ws.Cells["A2"].Style.Numberformat.Format);
+    }
+
+    [Fact]
+    public void AmountFormatLandsOnTheAmountColumnOfItsOwnExport()
+    {
+        var sheets = Workbook(Run(Constants.SmoName, "Orders#Orders", Constants.MethodName, "GetList#GetList",
+            Constants.FieldsProp, "Amount;Id#Client", Constants.PositionsProp, "B;A#", Constants.DataSheetName, "Amounts#Clients")).Workbook.Worksheets;
+        Assert.Equal(new[] { "General", "###0;" }, new[] { "A2", "B2" }.Select(a => sheets["Amounts"].Cells[a].Style.Numberformat.Format));
+        Assert.Equal(new[] { "General", "General" }, new[] { "A2", "B2" }.Select(a => sheets["Clients"].Cells[a].Style.Numberformat.Format));
+    }
+
+    [Fact]
+    public void EmptyListGivesTheHeaderRow()
+    {
+        var row = Run(Constants.FieldsProp, "Order_Date;Amount", Constants.FilterKeys, "Client", Constants.FilterValues, "Nobody");
+        Assert.Equal(true, row[Constants.Result]);
+        var ws = Workbook(row).Workbook.Worksheets.Single();
+        Assert.Equal("A1:B1", ws.Dimension.Address);
+        Assert.Equal(new object[] { "Order_Date", "Amount" }, ws.Cells["A1:B1"].Select(c => c.Value));
+    }
+
+    [Fact]
     public void ColumnLettersAndListsAreParsed()
     {
         Assert.Equal(new[] { 3, 3, 28 }, new[] { "3", "C", "AB" }.Select(ExportExcel.ExcelLetterToNumber));
