@@ -140,7 +140,7 @@ namespace SolriVo.ExportExcel
         /// <summary>
         /// Multi-value inputs are split on '#' into one entry per export, and entry i of each list
         /// belongs to export i. Within an entry, ParceTwoDimentionalArray splits on '|' then ';',
-        /// and only the first '|' group is used.
+        /// and only the first '|' group is used, except by the drop-down lists' values (one group a list).
         /// </summary>
         public override void Execute()
         {
@@ -174,6 +174,8 @@ namespace SolriVo.ExportExcel
                     var dataSheetFileNames = Convert.ToString(so.Properties[Constants.DataSheetName].Value).Split('#');
                     var password = Convert.ToString(so.Properties[Constants.ProtectionPassword].Value);
                     var ddlPositions = (string.IsNullOrEmpty(so.Properties[Constants.PositionsDDL].Value?.ToString())) ? Enumerable.Repeat("", exportNumber).ToArray() : Convert.ToString(so.Properties[Constants.PositionsDDL].Value).Split('#');
+                    var ddlValues = Convert.ToString(so.Properties[Constants.ValuesDDL].Value).Split('#');
+                    var roColls = (string.IsNullOrEmpty(so.Properties[Constants.RoColls].Value?.ToString())) ? Enumerable.Repeat("", exportNumber).ToArray() : Convert.ToString(so.Properties[Constants.RoColls].Value).Split('#');
 
                     for (int i = 0; i < exportNumber; ++i)
                     {
@@ -372,7 +374,7 @@ namespace SolriVo.ExportExcel
                         {
                             if (cannames.Keys.Contains(j2))
                             {
-                                dt.Columns.Add(cannames[j2]);
+                                dt.Columns.Add(cannames[j2], creationNames[j2] == "n" ? typeof(decimal) : creationNames[j2] == "d" ? typeof(DateTime) : creationNames[j2] == "b" ? typeof(bool) : typeof(string));
                                 j3++;
                             }
                             else
@@ -452,6 +454,37 @@ namespace SolriVo.ExportExcel
                         // The data is loaded after the formats are set, so the cell styles already
                         // applied are kept.
                         ws.Cells["A1"].LoadFromDataTable(dt, true);
+
+                        // Each drop-down position of this export gets the matching '|' group of values.
+                        if (!string.IsNullOrEmpty(ddlPositions[i]))
+                        {
+                            var ddlLists = ParceTwoDimentionalArray(ddlValues[i]);
+                            var ddlColumns = ddlPositions[i].Split(';');
+                            for (int k = 0; k < ddlColumns.Length; k++)
+                            {
+                                int ddlColumn = ExcelLetterToNumber(ddlColumns[k]);
+                                var validation = ws.DataValidations.AddListValidation(ws.Cells[2, ddlColumn, ExcelPackage.MaxRows, ddlColumn].Address);
+                                foreach (var ddlValue in ddlLists[k])
+                                {
+                                    validation.Formula.Values.Add(ddlValue);
+                                }
+                            }
+                        }
+
+                        // With read-only positions named, every other cell of the protected sheet is unlocked.
+                        if (!string.IsNullOrEmpty(password))
+                        {
+                            ws.Protection.SetPassword(password);
+                            ws.Protection.IsProtected = true;
+                            if (!string.IsNullOrEmpty(roColls[i]))
+                            {
+                                ws.Cells.Style.Locked = false;
+                                foreach (var roColl in roColls[i].Split(';'))
+                                {
+                                    ws.Column(ExcelLetterToNumber(roColl)).Style.Locked = true;
+                                }
+                            }
+                        }
 
                         MemoryStream ms = new MemoryStream();                        
                         // сохранение

@@ -12,11 +12,11 @@ public class ExportExcelTests
         var store = Directory.CreateTempSubdirectory().FullName;
         Environment.SetEnvironmentVariable("SMARTOBJECTS_DIR", store);
         File.WriteAllText(Path.Combine(store, "Orders.csv"), """
-            Id,Client,Order_Date,Amount,Status,Region
-            1,Durand,2026-01-15,1250.5,Open,North
-            2,Martin,2026-02-03,980,Paid,South
-            3,Durand,2026-02-20,,Open,South
-            4,Durand,2026-03-11,75,Paid,South
+            Id,Client,Order_Date,Amount,Status,Region,Urgent
+            1,Durand,2026-01-15,1250.5,Open,North,true
+            2,Martin,2026-02-03,980,Paid,South,false
+            3,Durand,2026-02-20,,Open,South,false
+            4,Durand,2026-03-11,75,Paid,South,true
             """);
     }
 
@@ -160,6 +160,33 @@ public class ExportExcelTests
         var ws = Workbook(row).Workbook.Worksheets.Single();
         Assert.Equal("A1:B1", ws.Dimension.Address);
         Assert.Equal(new object[] { "Order_Date", "Amount" }, ws.Cells["A1:B1"].Select(c => c.Value));
+    }
+
+    [Fact]
+    public void DataTypesGiveTypedColumns()
+    {
+        var ws = Workbook(Run(Constants.FieldsProp, "Id;Order_Date;Amount;Urgent", Constants.DataTypeList, "n;d;n;b")).Workbook.Worksheets.Single();
+        Assert.Equal(new object[] { 1d, 1250.5d, true }, new[] { "A2", "C2", "D2" }.Select(a => ws.Cells[a].Value));
+        Assert.Equal(new DateTime(2026, 1, 15), ws.Cells["B2"].GetValue<DateTime>());
+        Assert.Equal("dd/mm/yyyy", ws.Cells["B2"].Style.Numberformat.Format);
+    }
+
+    [Fact]
+    public void PasswordProtectsAndLeavesOnlyReadOnlyColumnsLocked()
+    {
+        var sheets = Workbook(Run(Constants.SmoName, "Orders#Orders", Constants.MethodName, "GetList#GetList", Constants.FieldsProp, "Id;Client#Id",
+            Constants.DataSheetName, "Some#All", Constants.ProtectionPassword, "secret", Constants.RoColls, "B#")).Workbook.Worksheets;
+        Assert.All(sheets, ws => Assert.True(ws.Protection.IsProtected));
+        Assert.Equal(new[] { false, true, false }, new[] { "A2", "B2", "C9" }.Select(a => sheets["Some"].Cells[a].Style.Locked));
+        Assert.True(sheets["All"].Cells["A2"].Style.Locked);
+    }
+
+    [Fact]
+    public void DropDownListsLandOnTheirColumns()
+    {
+        var ws = Workbook(Run(Constants.PositionsDDL, "A;C", Constants.ValuesDDL, "x;y|p;q;r")).Workbook.Worksheets.Single();
+        Assert.Equal(new[] { "A2:A1048576 x,y", "C2:C1048576 p,q,r" },
+            ws.DataValidations.Cast<OfficeOpenXml.DataValidation.Contracts.IExcelDataValidationList>().Select(v => v.Address.Address + " " + string.Join(",", v.Formula.Values)));
     }
 
     [Fact]
