@@ -29,13 +29,16 @@ foreach (var pair in pairs.Except(settings))
     else
         so.Properties[pair[0]].Value = pair[1];
 }
-broker.Execute();
-
-if (so.Properties.ResultTable.Rows.Count == 0)
+try
 {
-    Console.WriteLine("Export bound no result row.");
+    broker.Execute();
+}
+catch (Exception ex)
+{
+    Console.WriteLine($"Export failed: {ex.Message}");
     return 1;
 }
+
 var row = so.Properties.ResultTable.Rows[0];
 Console.WriteLine($"{Constants.Result}: {row[Constants.Result]}");
 Console.WriteLine($"{Constants.ErrorMessage}: {row[Constants.ErrorMessage]}");

@@ -144,12 +144,13 @@ namespace SolriVo.ExportExcel
         /// </summary>
         public override void Execute()
         {
+            SmartObjectClientServer server = null;
             try
             {
                 ServiceObject so = Service.ServiceObjects[0];
                 string methodName = so.Methods[0].Name;
 
-                var server = this.ConnectK2();
+                server = this.ConnectK2();
                 so.Properties.InitResultTable();
 
                 if (methodName == Constants.Export)
@@ -269,9 +270,8 @@ namespace SolriVo.ExportExcel
                                 }
                                 catch (Exception ex)
                                 {
-                                    // The error is recorded but the loop continues. The query
-                                    // still runs without this filter, and a later successful
-                                    // export sets Result back to true.
+                                    // The error is recorded and the other filters are still
+                                    // set; the export then stops before its query.
                                     so.Properties[Constants.ErrorMessage].Value = string.Format(CultureInfo.CurrentCulture,"Property not found : {0} ", key);
                                     so.Properties[Constants.Result].Value = false;
                                 }
@@ -301,10 +301,13 @@ namespace SolriVo.ExportExcel
                                 so.Properties[Constants.ErrorMessage].Value += "\n" + parameters[val];
                                 break;
                             }
+                            so.Properties[Constants.Result].Value = false;
                         }
 
-                        // This runs even when setting inputs failed above, so the error message
-                        // can be followed by a normal export.
+                        // A filter or parameter that could not be set ends the exports here, as
+                        // the other errors do, so no unfiltered list is exported.
+                        if (false.Equals(so.Properties[Constants.Result].Value))
+                            break;
                         var valrolioOutput = server.ExecuteListDataTable(soInput);
 
                         string dataSheetFileName = "";
@@ -449,7 +452,7 @@ namespace SolriVo.ExportExcel
                         }
                         // монетизация
                         if (yPosition >= 0 && rowCount > 0)
-                            ws.Cells[2, yPosition + 1, rowCount + 1, yPosition + 1].Style.Numberformat.Format = "###0;";
+                            ws.Cells[2, yPosition + 1, rowCount + 1, yPosition + 1].Style.Numberformat.Format = "###0";
 
                         // The data is loaded after the formats are set, so the cell styles already
                         // applied are kept.
@@ -500,9 +503,10 @@ namespace SolriVo.ExportExcel
 
                         so.Properties[Constants.Result].Value = true;
                     }
+                    excelPackage?.Dispose(); mstm?.Dispose();
                 }
                 // Results are bound only when no exception escapes. The outer catch writes to
-                // stderr and returns nothing.
+                // stderr, closes the connection and rethrows, so the host reports the failure.
                 so.Properties.BindPropertiesToResultTable();
 
                 // The call is reported as successful even when Result is false. Failures within an
@@ -517,6 +521,8 @@ namespace SolriVo.ExportExcel
                 Console.Error.WriteLine("e.Source: " + ex.Source);
                 Console.Error.WriteLine("e.StackTrace: " + ex.StackTrace);
                 Console.Error.WriteLine("e.InnerException: " + ex.InnerException);
+                server?.DeleteConnection();
+                throw;
             }
         }
 

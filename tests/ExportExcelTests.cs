@@ -117,22 +117,22 @@ public class ExportExcelTests
     }
 
     [Theory]
-    [InlineData("Number of filter keys (2) != number of filter values (1)", false, Constants.FilterKeys, "Client;Status", Constants.FilterValues, "Durand")]
-    [InlineData("Number of method parameters keys (2) != number of method parameters values (1)", false, Constants.MethodParametersKeys, "Client;Status", Constants.MethodParametersValues, "Durand")]
-    [InlineData("Property not found : Colour", true, Constants.FilterKeys, "Colour", Constants.FilterValues, "Red")]
-    [InlineData("Error : The given key 'Colour' was not present", true, Constants.MethodParametersKeys, "Colour", Constants.MethodParametersValues, "Red")]
-    [InlineData("Number of datasheets is not enough", false, Constants.SmoName, "Orders#Orders", Constants.MethodName, "GetList#GetList", Constants.FieldsProp, "Id#Id", Constants.DataSheetName, "Only")]
-    public void ErrorsAreReportedInTheResult(string error, bool result, params string[] inputs)
+    [InlineData("Number of filter keys (2) != number of filter values (1)", Constants.FilterKeys, "Client;Status", Constants.FilterValues, "Durand")]
+    [InlineData("Number of method parameters keys (2) != number of method parameters values (1)", Constants.MethodParametersKeys, "Client;Status", Constants.MethodParametersValues, "Durand")]
+    [InlineData("Property not found : Colour", Constants.FilterKeys, "Colour", Constants.FilterValues, "Red")]
+    [InlineData("Error : The given key 'Colour' was not present", Constants.MethodParametersKeys, "Colour", Constants.MethodParametersValues, "Red")]
+    [InlineData("Number of datasheets is not enough", Constants.SmoName, "Orders#Orders", Constants.MethodName, "GetList#GetList", Constants.FieldsProp, "Id#Id", Constants.DataSheetName, "Only")]
+    public void ErrorsAreReportedInTheResult(string error, params string[] inputs)
     {
         var row = Run(inputs);
         Assert.StartsWith(error, (string)row[Constants.ErrorMessage]);
-        Assert.Equal(result, row[Constants.Result]);
+        Assert.Equal(false, row[Constants.Result]);
     }
 
     [Fact]
-    public void UnknownSmartObjectBindsNoResult()
+    public void UnknownSmartObjectFailsTheCall()
     {
-        Assert.Null(Run(Constants.SmoName, "Missing"));
+        Assert.Contains("Missing", Assert.ThrowsAny<Exception>(() => Run(Constants.SmoName, "Missing")).Message);
     }
 
     [Fact]
@@ -148,7 +148,7 @@ public class ExportExcelTests
     {
         var sheets = Workbook(Run(Constants.SmoName, "Orders#Orders", Constants.MethodName, "GetList#GetList",
             Constants.FieldsProp, "Amount;Id#Client", Constants.PositionsProp, "B;A#", Constants.DataSheetName, "Amounts#Clients")).Workbook.Worksheets;
-        Assert.Equal(new[] { "General", "###0;" }, new[] { "A2", "B2" }.Select(a => sheets["Amounts"].Cells[a].Style.Numberformat.Format));
+        Assert.Equal(new[] { "General", "###0" }, new[] { "A2", "B2" }.Select(a => sheets["Amounts"].Cells[a].Style.Numberformat.Format));
         Assert.Equal(new[] { "General", "General" }, new[] { "A2", "B2" }.Select(a => sheets["Clients"].Cells[a].Style.Numberformat.Format));
     }
 
