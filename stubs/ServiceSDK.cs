@@ -136,8 +136,8 @@ namespace SourceCode.SmartObjects.Services.ServiceSDK.Objects
     {
         protected override string GetKeyForItem(Property item) { return item.Name; }
 
-        /// <summary>The row that Execute binds, which the host reads; empty until one is bound.</summary>
-        public DataTable ResultTable { get; private set; } = new DataTable();
+        /// <summary>The row that Execute binds, which the host reads; made by InitResultTable.</summary>
+        public DataTable ResultTable { get; private set; }
 
         public void Create(Property property)
         {
