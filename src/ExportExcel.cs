@@ -329,8 +329,8 @@ namespace SolriVo.ExportExcel
 
                         var dt = new DataTable(dataSheetFileName);
 
-                        var cannames = new Dictionary<int, string>();
-                        var creationNames = new Dictionary<int, string>();
+                        var columnNames = new Dictionary<int, string>();
+                        var columnTypes = new Dictionary<int, string>();
                         int numberOfColumns = int.MinValue;
                         int j1 = 0;
                         int j1d = 0;
@@ -343,28 +343,28 @@ namespace SolriVo.ExportExcel
                         foreach (var fieldName in outputsColumn[0])
                         {
 
-                            int intTmp = ExcelLetterToNumber(fieldName);
-                            numberOfColumns = (numberOfColumns < intTmp) ? intTmp : numberOfColumns;
+                            int columnPosition = ExcelLetterToNumber(fieldName);
+                            numberOfColumns = (numberOfColumns < columnPosition) ? columnPosition : numberOfColumns;
 
                             // Positions are converted to 0-based keys, and a repeated position
                             // throws on Add.
-                            cannames.Add(intTmp - 1, displayInputFields[0][j1]);
+                            columnNames.Add(columnPosition - 1, displayInputFields[0][j1]);
                             // определяем формат date
                             if (displayInputFields[0][j1].ToLower().Contains("date"))
                             {
                                 // The stored index is the field's sheet column (0-based), as the
                                 // format range below expects.
-                                dateColumnsNumber[j1d] = intTmp - 1;
+                                dateColumnsNumber[j1d] = columnPosition - 1;
                                 j1d++;
                             }
                             // монетизация
                             if (displayInputFields[0][j1].ToLower().Contains("montant") || displayInputFields[0][j1].ToLower().Contains("amount"))
                             {
-                                yPosition = intTmp - 1;
+                                yPosition = columnPosition - 1;
                             }
                             // Types are matched by list order, and "s" is the fallback when no
                             // type is given.
-                            creationNames.Add(intTmp - 1, (dataTypeList.Length > j1 && !string.IsNullOrEmpty(dataTypeList[j1])) ? dataTypeList[j1] : "s");
+                            columnTypes.Add(columnPosition - 1, (dataTypeList.Length > j1 && !string.IsNullOrEmpty(dataTypeList[j1])) ? dataTypeList[j1] : "s");
 
                             j1++;
                         }
@@ -373,11 +373,11 @@ namespace SolriVo.ExportExcel
                         // header keeps its sheet column. For example, positions "A;C" give columns
                         // A=header1, B=blank, C=header2. DataTable assigns its default "ColumnN"
                         // name to each blank.
-                        for (int j2 = 0, j3 = 0; j3 != cannames.Keys.Count; j2++)
+                        for (int j2 = 0, j3 = 0; j3 != columnNames.Keys.Count; j2++)
                         {
-                            if (cannames.Keys.Contains(j2))
+                            if (columnNames.Keys.Contains(j2))
                             {
-                                dt.Columns.Add(cannames[j2], creationNames[j2] == "n" ? typeof(decimal) : creationNames[j2] == "d" ? typeof(DateTime) : creationNames[j2] == "b" ? typeof(bool) : typeof(string));
+                                dt.Columns.Add(columnNames[j2], columnTypes[j2] == "n" ? typeof(decimal) : columnTypes[j2] == "d" ? typeof(DateTime) : columnTypes[j2] == "b" ? typeof(bool) : typeof(string));
                                 j3++;
                             }
                             else
