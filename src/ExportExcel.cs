@@ -79,7 +79,7 @@ namespace SolriVo.ExportExcel
 
             var exportMethods = new Dictionary<string, MethodType>
                     {
-                        {"Export", MethodType.List},
+                        {Constants.Export, MethodType.List},
                     };
 
             foreach (var method in exportMethods)
@@ -339,7 +339,7 @@ namespace SolriVo.ExportExcel
 
                         // Sized by the header count. Index j1 below must stay below this count, so
                         // a header list shorter than the position list throws.
-                        int[] dateColumnsNumber = new int[Enumerable.Count(displayInputFields[0])];
+                        int[] dateColumnsNumber = new int[displayInputFields[0].Length];
                         foreach (var fieldName in outputsColumn[0])
                         {
 
@@ -422,7 +422,6 @@ namespace SolriVo.ExportExcel
                                 content = content.Replace("<content>", "µ").Replace("</content>", "¤");
                                 content = content.Split('µ')[1].Split('¤')[0];
                             }
-                            string filename = (so.Properties[Constants.TemplateFile] as FileProperty).FileName;
                             mstm = new MemoryStream(Convert.FromBase64String(content));
                             excelPackage = new ExcelPackage(mstm);
                         }
