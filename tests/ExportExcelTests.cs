@@ -21,7 +21,7 @@ public class ExportExcelTests
     }
 
     /// <summary>Does what the K2 server does: settings, schema, inputs (name, value pairs over
-    /// these defaults), Execute; returns the bound row, or null.</summary>
+    /// these defaults), Execute; returns the bound row.</summary>
     static DataRow Run(params string[] pairs)
     {
         var broker = new ExportExcel();
@@ -40,8 +40,8 @@ public class ExportExcelTests
                 so.Properties[pair[0]].Value = pair[1];
         }
         broker.Execute();
-        Assert.Equal(so.Properties.ResultTable.Rows.Count > 0, broker.ServicePackage.IsSuccessful);
-        return so.Properties.ResultTable.Rows.Cast<DataRow>().SingleOrDefault();
+        Assert.True(broker.ServicePackage.IsSuccessful);
+        return so.Properties.ResultTable.Rows.Cast<DataRow>().Single();
     }
 
     static ExcelPackage Workbook(DataRow row)
